@@ -1,0 +1,41 @@
+using log4net;
+using log4net.Appender;
+using log4net.Layout;
+using log4net.Repository.Hierarchy;
+using System.IO;
+
+namespace Demo.AppCode
+{
+    public class Logwrapper
+    {
+        public ILog Setup(string logFilePath, string logName, string maxFileSize = "10MB")
+        {
+            PatternLayout patternLayout = new PatternLayout();
+            patternLayout.ConversionPattern = "%date [%-5level] : %message [in %M] %newline";
+            patternLayout.ActivateOptions();
+
+            RollingFileAppender roller = new RollingFileAppender();
+            roller.AppendToFile = true;
+            roller.File = Path.Combine(Service.Program.APPDIR, "Log", logFilePath);
+            roller.Layout = patternLayout;
+            roller.MaxSizeRollBackups = 10;
+            roller.MaximumFileSize = maxFileSize;
+            roller.RollingStyle = RollingFileAppender.RollingMode.Size;
+            roller.StaticLogFileName = true;
+            roller.ActivateOptions();
+
+            MemoryAppender memory = new MemoryAppender();
+            memory.ActivateOptions();
+
+            ILog log = LogManager.GetLogger(logName);
+            Logger loggerLogger = (Logger)((log4net.Core.ILoggerWrapper)log).Logger;
+            loggerLogger.AddAppender(roller);
+            loggerLogger.AddAppender(memory);
+
+            loggerLogger.Level = loggerLogger.Hierarchy.LevelMap["Debug"];
+            loggerLogger.Repository.Configured = true;
+
+            return log;
+        }
+    }
+}
