@@ -24,13 +24,13 @@ namespace Demo.Remote
         System.Timers.Timer tmrAppMonitor = null;
         string rdpAppName = "mssa";
 
-        string rdpAppPath = Service.Program.APPDIR + "rdpapp\\" + "mssa.exe";
-        string sessionDir = Service.Program.APPDIR + "rdpapp\\" + "sessions";
-        string recordingDir = Service.Program.APPDIR + "rdpapp\\" + "recordings";
+        string rdpAppPath = Path.Combine(Service.Program.APPDIR, "rdpapp", "mssa.exe");
+        string sessionDir = Path.Combine(Service.Program.APPDIR, "rdpapp", "sessions");
+        string recordingDir = Path.Combine(Service.Program.APPDIR, "rdpapp", "recordings");
         static int checkcount = 0;
         private Dictionary<string, DateTime> filewatch = new Dictionary<string, DateTime>();
 
-        string zmqPath = Service.Program.APPDIR + "zmq\\" + "zmq.exe";
+        string zmqPath = Path.Combine(Service.Program.APPDIR, "zmq", "zmq.exe");
         string zmqAppName = "zmq";
         bool zmq_check = false;
 
@@ -50,6 +50,17 @@ namespace Demo.Remote
             tmrAppMonitor.Interval = 30 * 1000;
             tmrAppMonitor.Elapsed += TmrAppMonitor_Elapsed;
             tmrAppMonitor.Enabled = true;
+
+            try
+            {
+                if (!FirewallHelper.CheckRule(rdpAppName))
+                    FirewallHelper.AddRule(rdpAppName, rdpAppPath);
+                FirewallHelper.SetUserPermission(Path.GetDirectoryName(rdpAppPath));
+            }
+            catch (Exception ex)
+            {
+                Service.Program.applog.Error("Error while setting firewall rule and permission : " + ex.Message);
+            }
 
             Utility.KillAll(zmqAppName);
             try
@@ -635,7 +646,7 @@ namespace Demo.Remote
             appargs += _rdpparam.queryAccept ? "" : " --ask-confirmation";
             appargs += _rdpparam.alwaysRecording ? " --auto-record" : "";
             appargs += _rdpparam.sessionIndication ? "" : " --disable-session-indication";
-            if (File.Exists(Service.Program.APPDIR + @"\autoconnect.lock"))
+            if (File.Exists(Path.Combine(Service.Program.APPDIR, "autoconnect.lock")))
                 appargs += " --auto-connect";
             return appargs;
         }
@@ -673,7 +684,7 @@ namespace Demo.Remote
         {
             try
             {
-                var fname = Service.Program.APPDIR + @"\autoconnect.lock";
+                var fname = Path.Combine(Service.Program.APPDIR, "autoconnect.lock");
                 if (File.Exists(fname))
                 {
                     Service.Program.applog.Info("autoconnect lock found.");
@@ -716,7 +727,7 @@ namespace Demo.Remote
         {
             try
             {
-                send_start_rdp(Service.Program.APPDIR + "zmq\\rdp.txt");
+                send_start_rdp(Path.Combine(Service.Program.APPDIR, "zmq", "rdp.txt"));
             }
             catch { }
         }
@@ -765,7 +776,7 @@ namespace Demo.Remote
         {
             try
             {
-                var fname = Service.Program.APPDIR + @"\autoconnect.lock";
+                var fname = Path.Combine(Service.Program.APPDIR, "autoconnect.lock");
                 if (setlock)
                 {
                     try

@@ -1,0 +1,114 @@
+namespace Demo.AppCode
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+
+    /// <summary>
+    /// An ini file: [section] headers, key=value lines and comment lines. Changes are written to the file at once,
+    /// keeping its comments and other lines.
+    /// </summary>
+    public class IniFile
+    {
+        public string TheFile { get; private set; }
+        private string commentDelimiter;
+        private List<string> lines;
+        private List<inidata> entries = new List<inidata>();
+
+        public IniFile(string file, string commentDelimiter)
+        {
+            TheFile = file;
+            this.commentDelimiter = commentDelimiter;
+            lines = File.Exists(file) ? File.ReadAllLines(file).ToList() : new List<string>();
+            string section = "";
+            foreach (string line in lines.Select(l => l.Trim()))
+            {
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                    section = line.Substring(1, line.Length - 2).Trim();
+                else if (line.IndexOf('=') > 0 && !line.StartsWith(commentDelimiter))
+                    entries.Add(new inidata { Section = section, Key = line.Substring(0, line.IndexOf('=')).Trim(), Value = line.Substring(line.IndexOf('=') + 1).Trim() });
+            }
+        }
+
+        private inidata Find(string section, string key)
+        {
+            return entries.FirstOrDefault(e => e.Section.Equals(section, StringComparison.OrdinalIgnoreCase) && e.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public string GetValue(string section, string key, string defaultValue)
+        {
+            inidata entry = Find(section, key);
+            return entry == null ? defaultValue : entry.Value;
+        }
+
+        public int GetInteger(string section, string key, int defaultValue, int minValue, int maxValue)
+        {
+            int value;
+            if (!int.TryParse(GetValue(section, key, null), out value))
+                return defaultValue;
+            return Math.Max(minValue, Math.Min(maxValue, value));
+        }
+
+        //Line index of the key in the section (-1 if missing), and the index after the section's last entry (-1 if no section)
+        private int FindLine(string section, string key, out int sectionEnd)
+        {
+            string current = null;
+            sectionEnd = -1;
+            for (int i = 0; i < lines.Count; i++)
+            {
+                string line = lines[i].Trim();
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                {
+                    current = line.Substring(1, line.Length - 2).Trim();
+                    if (current.Equals(section, StringComparison.OrdinalIgnoreCase))
+                        sectionEnd = i + 1;
+                }
+                else if (current != null && current.Equals(section, StringComparison.OrdinalIgnoreCase) && line.IndexOf('=') > 0 && !line.StartsWith(commentDelimiter))
+                {
+                    sectionEnd = i + 1;
+                    if (line.Substring(0, line.IndexOf('=')).Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
+                        return i;
+                }
+            }
+            return -1;
+        }
+
+        //Sets the key's value (null removes the key), returns the number of keys changed
+        public int SetValue(string section, string key, string value)
+        {
+            if (value == null)
+                return DeleteKey(section, key);
+            int sectionEnd;
+            int index = FindLine(section, key, out sectionEnd);
+            inidata entry = Find(section, key);
+            if (entry != null && entry.Value == value.Trim())
+                return 0;
+            if (index >= 0)
+                lines[index] = key + "=" + value;
+            else if (sectionEnd >= 0)
+                lines.Insert(sectionEnd, key + "=" + value);
+            else
+                lines.AddRange(new[] { "[" + section + "]", key + "=" + value });
+            if (entry == null)
+                entries.Add(new inidata { Section = section, Key = key, Value = value.Trim() });
+            else
+                entry.Value = value.Trim();
+            File.WriteAllLines(TheFile, lines);
+            return 1;
+        }
+
+        //Removes the key, returns the number of keys removed
+        public int DeleteKey(string section, string key)
+        {
+            int sectionEnd;
+            int index = FindLine(section, key, out sectionEnd);
+            if (index < 0)
+                return 0;
+            lines.RemoveAt(index);
+            entries.Remove(Find(section, key));
+            File.WriteAllLines(TheFile, lines);
+            return 1;
+        }
+    }
+}
