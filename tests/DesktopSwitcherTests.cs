@@ -94,7 +94,7 @@ namespace Tests
             Receive("win-desktop", "switch");
             File.WriteAllText(Path.Combine(dir, "rdp.txt"), "start-rdp");
             Assert.True(Receive("start-rdp", "{\"action\": \"start-rdp\"}"));
-            Assert.False(File.Exists(Path.Combine(dir, "rdp.txt")));
+            Assert.True(Programs.WaitFor(() => !File.Exists(Path.Combine(dir, "rdp.txt")), 2));
         }
 
         [Fact]

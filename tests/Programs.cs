@@ -88,7 +88,7 @@ namespace Tests
 
         // The command lines of the running processes named so
         public static string[] CommandLines(string name) =>
-            Process.GetProcessesByName(name).Select(p => Read("/proc/" + p.Id + "/cmdline").Replace('\0', ' ')).Where(c => c != "").ToArray();
+            Process.GetProcessesByName(name).Select(p => Read("/proc/" + p.Id + "/cmdline").Replace('\0', ' ').Trim()).Where(c => c != "").ToArray();
 
         public static void KillAll(params string[] names)
         {

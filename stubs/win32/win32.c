@@ -222,8 +222,13 @@ BOOL CreateProcessAsUser(void *hToken, const char *lpApplicationName, const char
     }
     snprintf(image, sizeof image, "%s", lpApplicationName ? lpApplicationName : argv[0]);
     size_t n = strlen(image);
-    if (access(image, F_OK) != 0 && n > 4 && strcasecmp(image + n - 4, ".exe") == 0)
+    if (access(image, F_OK) != 0 && n > 4 && strcasecmp(image + n - 4, ".exe") == 0) {
         image[n - 4] = 0;
+        if (!lpApplicationName || strcmp(argv[0], lpApplicationName) == 0) {   /* the process is named after what runs */
+            free(argv[0]);
+            argv[0] = strdup(image);
+        }
+    }
 
     pipe2(console, O_CLOEXEC);
     posix_spawn_file_actions_init(&actions);
