@@ -45,7 +45,7 @@ namespace Tests
             if (agent != null && !agent.HasExited)
                 agent.Kill();
             server.Kill();
-            Programs.KillAll("mssa", "zmq");
+            Programs.KillAll(Dir);
         }
 
         public static string WebRtc(string host = "rdp.example", bool stun = false, int refreshCycle = 1) =>

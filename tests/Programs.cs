@@ -90,9 +90,10 @@ namespace Tests
         public static string[] CommandLines(string name) =>
             Process.GetProcessesByName(name).Select(p => Read("/proc/" + p.Id + "/cmdline").Replace('\0', ' ').Trim()).Where(c => c != "").ToArray();
 
-        public static void KillAll(params string[] names)
+        // Ends the mssa and zmq processes whose command line contains the part
+        public static void KillAll(string part)
         {
-            foreach (var process in names.SelectMany(Process.GetProcessesByName))
+            foreach (var process in new[] { "mssa", "zmq" }.SelectMany(Process.GetProcessesByName).Where(p => Read("/proc/" + p.Id + "/cmdline").Contains(part)))
                 try { process.Kill(); } catch (InvalidOperationException) { }
         }
 

@@ -210,7 +210,7 @@ namespace Tests
             }
             finally
             {
-                Programs.KillAll("mssa");
+                Programs.KillAll("--code=77");
             }
         }
     }
