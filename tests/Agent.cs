@@ -19,6 +19,13 @@ namespace Tests
         public Agent(string settings, int refreshCycle = 1)
         {
             Programs.CopyFolder(Programs.Bin("002_Demo"), Dir);
+            foreach (string name in new[] { "config.ini", "ultravnc.ini" })   // as shipped, whatever a run in the build folder left
+                File.Copy(Path.Combine(Programs.Root, "002_Demo", name), Path.Combine(Dir, name), true);
+            foreach (string name in new[] { "Log", "rdpapp/sessions", "rdpapp/recordings" })
+                if (Directory.Exists(Path.Combine(Dir, name)))
+                    Directory.Delete(Path.Combine(Dir, name), true);
+            File.Delete(Path.Combine(Dir, "autoconnect.lock"));
+            File.Delete(Path.Combine(Dir, "stunConfig.cfg"));
             int port = Programs.FreePort();
             string config = Regex.Replace(Config, "server_url=.*", "server_url=http://127.0.0.1:" + port + "/");
             File.WriteAllText(Path.Combine(Dir, "config.ini"), Regex.Replace(config, "refresh_cycle=.*", "refresh_cycle=" + refreshCycle));
