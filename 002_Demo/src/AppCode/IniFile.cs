@@ -22,13 +22,27 @@ namespace Demo.AppCode
             this.commentDelimiter = commentDelimiter;
             lines = File.Exists(file) ? File.ReadAllLines(file).ToList() : new List<string>();
             string section = "";
-            foreach (string line in lines.Select(l => l.Trim()))
+            foreach (string line in lines)
             {
-                if (line.StartsWith("[") && line.EndsWith("]"))
-                    section = line.Substring(1, line.Length - 2).Trim();
-                else if (line.IndexOf('=') > 0 && !line.StartsWith(commentDelimiter))
-                    entries.Add(new inidata { Section = section, Key = line.Substring(0, line.IndexOf('=')).Trim(), Value = line.Substring(line.IndexOf('=') + 1).Trim() });
+                if (SectionOf(line) != null)
+                    section = SectionOf(line);
+                else if (KeyOf(line) != null)
+                    entries.Add(new inidata { Section = section, Key = KeyOf(line), Value = line.Substring(line.IndexOf('=') + 1).Trim() });
             }
+        }
+
+        //The section a [section] line starts, else null
+        private static string SectionOf(string line)
+        {
+            line = line.Trim();
+            return line.StartsWith("[") && line.EndsWith("]") ? line.Substring(1, line.Length - 2).Trim() : null;
+        }
+
+        //The key of a key=value line, else null
+        private string KeyOf(string line)
+        {
+            line = line.Trim();
+            return line.IndexOf('=') > 0 && !line.StartsWith(commentDelimiter) ? line.Substring(0, line.IndexOf('=')).Trim() : null;
         }
 
         private inidata Find(string section, string key)
@@ -57,17 +71,16 @@ namespace Demo.AppCode
             sectionEnd = -1;
             for (int i = 0; i < lines.Count; i++)
             {
-                string line = lines[i].Trim();
-                if (line.StartsWith("[") && line.EndsWith("]"))
+                if (SectionOf(lines[i]) != null)
                 {
-                    current = line.Substring(1, line.Length - 2).Trim();
+                    current = SectionOf(lines[i]);
                     if (current.Equals(section, StringComparison.OrdinalIgnoreCase))
                         sectionEnd = i + 1;
                 }
-                else if (current != null && current.Equals(section, StringComparison.OrdinalIgnoreCase) && line.IndexOf('=') > 0 && !line.StartsWith(commentDelimiter))
+                else if (current != null && current.Equals(section, StringComparison.OrdinalIgnoreCase) && KeyOf(lines[i]) != null)
                 {
                     sectionEnd = i + 1;
-                    if (line.Substring(0, line.IndexOf('=')).Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
+                    if (KeyOf(lines[i]).Equals(key, StringComparison.OrdinalIgnoreCase))
                         return i;
                 }
             }
