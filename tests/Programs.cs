@@ -25,7 +25,7 @@ namespace Tests
 
         public static string Bin(string project) => Path.Combine(Root, project, "bin", Configuration, "net10.0");
 
-        // A new folder whose path has no '-' (ValneBex splits its arguments at '-')
+        // A new folder
         public static string NewFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "rda" + Guid.NewGuid().ToString("N"));

@@ -7,7 +7,7 @@ namespace Tests
 {
     public class ValneBexTests
     {
-        readonly string folder = Programs.NewFolder();
+        readonly string folder = Directory.CreateDirectory(Path.Combine(Programs.NewFolder(), "update-1")).FullName;   // a '-' in each path
 
         // Runs ValneBex from its own folder's build, in the test's folder, and returns Updater.log
         string Run(string args, params (string, string)[] env)
@@ -51,25 +51,27 @@ namespace Tests
         [Fact]
         public void Upgrade_RunsEachEntryOfTheJsonList()
         {
-            File.WriteAllText(Path.Combine(folder, "upgrade.json"), @"[{""app"": ""echo"", ""args"": ""one""}, {""app"": ""sh"", ""args"": ""-c \""exit 5\""""}]");
+            File.WriteAllText(Path.Combine(folder, "upgrade.json"), @"[{""app"": ""echo"", ""args"": ""one""}, {""app"": ""sh"", ""args"": ""-c \""exit 5\""""},
+  {""app"": ""sh"", ""args"": ""-c \""head -c 200000 /dev/zero >&2; echo loud\""""}]");
 
             string log = Run($"-j {folder}/upgrade.json");
 
             Assert.Contains("Exitcode : 0 Output : one", log);
             Assert.Contains("Exitcode : 5 Output :", log);
+            Assert.Contains("Exitcode : 0 Output : loud", log);
         }
 
         [Fact]
         public void Restart_StopsTheRunningServiceAndStartsIt()
         {
             Directory.CreateDirectory(Path.Combine(folder, "services"));
-            File.WriteAllText(Path.Combine(folder, "services", "rdpagent"), "Running");
+            File.WriteAllText(Path.Combine(folder, "services", "rdp-agent"), "Running");
 
-            Run("-restart rdpagent", ("SERVICES_DIR", Path.Combine(folder, "services")));
+            Run("-restart rdp-agent", ("SERVICES_DIR", Path.Combine(folder, "services")));
 
             string events = Programs.Read(Path.Combine(folder, "Event.log"));
-            Assert.Matches(new Regex("Service status : Running.*status after stop : Stopped.*status after start : Running.*Restarted Service rdpagent", RegexOptions.Singleline), events);
-            Assert.Equal("Running", File.ReadAllText(Path.Combine(folder, "services", "rdpagent")));
+            Assert.Matches(new Regex("Service status : Running.*status after stop : Stopped.*status after start : Running.*Restarted Service rdp-agent", RegexOptions.Singleline), events);
+            Assert.Equal("Running", File.ReadAllText(Path.Combine(folder, "services", "rdp-agent")));
         }
     }
 }

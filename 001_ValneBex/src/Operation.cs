@@ -85,7 +85,7 @@ namespace ValneBex
                         
             Log.WriteToFile = true;
             Log.Write("Start.", "Updater.log");
-            String[] argarray = String.Join(";", args).Split(new char[] { '-' });
+            String[] argarray = (";" + String.Join(";", args)).Split(new String[] { ";-" }, StringSplitOptions.None);
                         
             foreach (String arg in argarray)
             {
@@ -227,6 +227,7 @@ namespace ValneBex
 
             proc.Start();
             proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
 
             proc.WaitForExit();
             success = proc.ExitCode;
