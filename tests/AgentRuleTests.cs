@@ -1,7 +1,11 @@
+using System;
 using System.IO;
+using System.Linq;
 using Demo.AppCode;
 using Demo.Remote;
 using Demo.Service;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
 using Xunit;
 
 namespace Tests
@@ -36,7 +40,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DecodeResponseTellsAnIntFromAStringSettingAndAddsAnUnknownKey()
+        public void DecodeResponseTellsAnIntFromAStringSettingAddsAnUnknownKeyAndTakesMissingLists()
         {
             Program.APPDIR = folder + "/";
             foreach (string name in new[] { "config.ini", "ultravnc.ini" })
@@ -49,6 +53,23 @@ namespace Tests
 
             vnc.DecodeResponse(UltraVncTests.Vnc("\"QueryTimeout=11\", \"path=010\", \"Unknown=1\"", refreshCycle: 60));
             Assert.Equal(before.Replace("QueryTimeout=10", "QueryTimeout=11").Replace("path=\n", "path=010\n").Replace("service_commandline=\n", "service_commandline=\nUnknown=1\n"), File.ReadAllText(ini));
+
+            // Without the common and admin lists and the remove lists: the rest is written and the service restarted
+            Directory.CreateDirectory(Path.Combine(folder, "services"));
+            File.WriteAllText(Path.Combine(folder, "services", "rdp-agent"), "Stopped");
+            Environment.SetEnvironmentVariable("SERVICES_DIR", Path.Combine(folder, "services"));
+            vnc.DecodeResponse("{\"agentId\": 0, \"refreshCycle\": 60, \"params\": {\"ultravnc\": [\"port=5901\"]}}");
+            Assert.Contains("port=5901", File.ReadAllText(ini));
+            Assert.Equal("Running", File.ReadAllText(Path.Combine(folder, "services", "rdp-agent")));
+        }
+
+        [Fact]
+        public void LogKeepsABoundedNumberOfEventsInMemory()
+        {
+            var log = new Logwrapper().Setup("memory.log", "memory");
+            for (int i = 0; i < 3000; i++)
+                log.Info(i);
+            Assert.InRange(((Logger)log.Logger).Appenders.OfType<MemoryAppender>().Single().GetEvents().Length, 1, 1000);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Demo.AppCode
             roller.StaticLogFileName = true;
             roller.ActivateOptions();
 
-            MemoryAppender memory = new MemoryAppender();
+            MemoryAppender memory = new RecentMemoryAppender();
             memory.ActivateOptions();
 
             ILog log = LogManager.GetLogger(logName);
@@ -36,6 +36,19 @@ namespace Demo.AppCode
             loggerLogger.Repository.Configured = true;
 
             return log;
+        }
+    }
+
+    //Keeps no more than the latest MaxEvents events in memory (cleared when full), so a long-running service doesn't grow without bound
+    public class RecentMemoryAppender : MemoryAppender
+    {
+        const int MaxEvents = 1000;
+
+        protected override void Append(log4net.Core.LoggingEvent loggingEvent)
+        {
+            if (m_eventsList.Count >= MaxEvents)
+                Clear();
+            base.Append(loggingEvent);
         }
     }
 }

@@ -59,17 +59,17 @@ namespace Demo.Remote
                 var _params = JsonConvert.DeserializeObject<vncparams>(str);
 
                 //VNC Admin Parameters
-                configupdated |= DecodeSectionParams("admin", _params.AdminParams, INIOPER.ADD_OR_UPDATE);
+                configupdated |= DecodeSectionParams("admin", _params?.AdminParams, INIOPER.ADD_OR_UPDATE);
 
                 //VNC vnc Parameters
-                configupdated |= DecodeSectionParams("ultravnc", _params.VNCParams, INIOPER.ADD_OR_UPDATE);
+                configupdated |= DecodeSectionParams("ultravnc", _params?.VNCParams, INIOPER.ADD_OR_UPDATE);
 
                 //VNC common Parameters
-                configupdated |= DecodeSectionParams("common", _params.CommonParams, INIOPER.ADD_OR_UPDATE);
+                configupdated |= DecodeSectionParams("common", _params?.CommonParams, INIOPER.ADD_OR_UPDATE);
 
                 string str1 = JsonConvert.SerializeObject(httpResponse.RemoveParams);
                 var _params1 = JsonConvert.DeserializeObject<vncparams>(str1);
-                foreach (string str2 in _params1.AdminParams)
+                foreach (string str2 in _params1?.AdminParams ?? new List<string>())
                 {
                     string[] param = str2.Split('=');
                     try
@@ -123,7 +123,7 @@ namespace Demo.Remote
         private bool DecodeSectionParams(string section, List<string> Params, INIOPER operation)
         {
             bool configupdated = false;
-            foreach (string str2 in Params)
+            foreach (string str2 in Params ?? new List<string>())
             {
                 string[] param = str2.Split('=');
                 try
