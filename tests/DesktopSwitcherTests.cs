@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using NetMQ;
 using NetMQ.Sockets;
@@ -85,6 +86,39 @@ namespace Tests
                 }, 10));
             }
             Assert.True(Receive("win-desktop", "\"desktop\": \"winlogon\""));
+        }
+
+        [Fact]
+        public void AnswersBothPublishersAtOnceAndClosesEachDesktopItOpens()
+        {
+            int OpenDesktops() => new DirectoryInfo("/proc/" + zmq.Id + "/fd").GetFileSystemInfos().Count(fd => fd.LinkTarget == "/dev/null");
+            subscriber.Subscribe("win-desktop");
+            Programs.WaitFor(() => File.Exists(Path.Combine(dir, "WinLogonInfo.txt")), 5);
+            int before = OpenDesktops();
+            using (var first = new PublisherSocket("@tcp://127.0.0.1:54321"))
+            using (var second = new PublisherSocket("@tcp://127.0.0.1:54322"))
+                Programs.WaitFor(() =>
+                {
+                    for (int i = 0; i < 1000; i++)
+                    {
+                        first.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                        second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                    }
+                    return zmq.HasExited;
+                }, 4);
+            Assert.False(zmq.HasExited);
+            Assert.Contains("Sending msg 2 : Desktopn -> Default", Programs.Text(output));
+            Assert.InRange(OpenDesktops(), 0, before + 1);
+        }
+
+        [Fact]
+        public void KeepsRunningWhenItsInputCloses()
+        {
+            subscriber.Subscribe("win-desktop");
+            zmq.StandardInput.Close();
+            Assert.True(Receive("win-desktop", "switch"));
+            Assert.True(Receive("win-desktop", "switch"));
+            Assert.False(zmq.HasExited);
         }
 
         [Fact]

@@ -69,6 +69,7 @@ namespace DesktopSwitcher
             do
             {
                 keyIn = Console.ReadLine();
+                if (keyIn == null) Thread.Sleep(Timeout.Infinite);
             } while (keyIn.ToLowerInvariant().Trim() != "-q");
         }
 
@@ -108,6 +109,7 @@ namespace DesktopSwitcher
                             if (deskname?.ToLowerInvariant() == "winlogon") desktopstate = "winlogon"; else desktopstate = "default";
 
                             Shared.zMQProvider.PublishMessage(Shared.pubSocket, "{\"action\": \"switch\",\"desktop\": \"" + desktopstate + "\"}");
+                            NativeMethods.CloseDesktop(currentDesktop);
 
                             continue;
 
@@ -151,6 +153,7 @@ namespace DesktopSwitcher
                     }
 
                     prevDesktop = currentDesktop;
+                    if (currentDesktop != IntPtr.Zero) NativeMethods.CloseDesktop(currentDesktop);
 
                     if (firstTry)
                     {
@@ -236,6 +239,7 @@ namespace DesktopSwitcher
                     {
                         Shared.zMQProvider.PublishMessage(Shared.pubSocket, "{\"action\": \"switch\",\"desktop\": \"default\"}");
                         Console.WriteLine("Sending msg : Desktopn -> Default");
+                        NativeMethods.CloseDesktop(currentDesktop);
                     }
                 }
 
@@ -270,6 +274,7 @@ namespace DesktopSwitcher
                     {
                         Shared.zMQProvider.PublishMessage(Shared.pubSocket, "{\"action\": \"switch\",\"desktop\": \"default\"}");
                         Console.WriteLine("Sending msg 2 : Desktopn -> Default");
+                        NativeMethods.CloseDesktop(currentDesktop);
                     }
                 }
 
@@ -301,8 +306,9 @@ namespace DesktopSwitcher
         }
         internal void PublishMessage(PublisherSocket publisherSocket, string msg)
         {
-            publisherSocket.SendMoreFrame(TOPIC)
-                .SendFrame(msg);
+            lock (publisherSocket)
+                publisherSocket.SendMoreFrame(TOPIC)
+                    .SendFrame(msg);
             Console.WriteLine("=> Topic : " + TOPIC + " msg : " + msg);
         }
         internal void PushMessage(PushSocket pSocket, string msg)
@@ -314,8 +320,9 @@ namespace DesktopSwitcher
 
         internal void PublishMessage(PublisherSocket publisherSocket, string msg, string topic)
         {
-            publisherSocket.SendMoreFrame(topic)
-                .SendFrame(msg);
+            lock (publisherSocket)
+                publisherSocket.SendMoreFrame(topic)
+                    .SendFrame(msg);
             Console.WriteLine("=> Topic : " + topic + " msg : " + msg);
             logmsg("=> Topic : " + topic + " msg : " + msg);
         }

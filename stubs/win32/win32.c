@@ -2,7 +2,8 @@
    on machines without Windows. The build compiles this one file with gcc into user32.dll, kernel32.dll, ... beside
    each program that declares them.
    - Desktops: the input desktop is named in the file given by the INPUT_DESKTOP_FILE environment variable
-     (file or variable missing: Default; empty file: no input desktop can be opened).
+     (file or variable missing: Default; empty file: no input desktop can be opened). Each open desktop handle holds
+     a descriptor on /dev/null until CloseDesktop, as a Windows handle counts against its process.
    - Sessions and tokens: session 1 is the active console session, with the user running the program logged on.
    - Process creation runs the command line for real (an image X.exe that doesn't exist runs as X) in a new session,
      output to /dev/null and its console input kept open (the child holds the pipe's other end too, as fd 3),
@@ -30,7 +31,7 @@ extern char **environ;
 #define UOI_NAME 2
 #define TOKEN_SESSION_ID 12
 
-struct handle { char name[256]; DWORD session; };
+struct handle { char name[256]; DWORD session; int fd; };
 
 static void *new_handle(const char *name, DWORD session)
 {
@@ -42,12 +43,19 @@ static void *new_handle(const char *name, DWORD session)
 
 /* ---- user32: desktops ---- */
 
+static void *new_desktop(const char *name)
+{
+    struct handle *h = new_handle(name, ACTIVE_SESSION);
+    h->fd = open("/dev/null", O_RDONLY | O_CLOEXEC);
+    return h;
+}
+
 void *OpenDesktop(const char *lpszDesktop, DWORD dwFlags, BOOL fInherit, DWORD dwDesiredAccess)
 {
     if (strcasecmp(lpszDesktop, "Default") == 0)
-        return new_handle("Default", ACTIVE_SESSION);
+        return new_desktop("Default");
     if (strcasecmp(lpszDesktop, "Winlogon") == 0)
-        return new_handle("Winlogon", ACTIVE_SESSION);
+        return new_desktop("Winlogon");
     errno = ENOENT;
     return NULL;
 }
@@ -67,7 +75,18 @@ void *OpenInputDesktop(DWORD dwFlags, BOOL fInherit, DWORD dwDesiredAccess)
         errno = EACCES;
         return NULL;
     }
-    return new_handle(name, ACTIVE_SESSION);
+    return new_desktop(name);
+}
+
+BOOL CloseDesktop(struct handle *hDesktop)
+{
+    if (!hDesktop) {
+        errno = EBADF;
+        return 0;
+    }
+    close(hDesktop->fd);
+    free(hDesktop);
+    return 1;
 }
 
 BOOL GetUserObjectInformationW(struct handle *hObj, int nIndex, unsigned char *pvInfo, DWORD nLength, DWORD *lpnLengthNeeded)
