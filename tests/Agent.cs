@@ -18,9 +18,9 @@ namespace Tests
 
         public Agent(string settings, int refreshCycle = 1)
         {
-            Programs.CopyFolder(Programs.Bin("002_Demo"), Dir);
+            Programs.CopyFolder(Programs.Bin("Demo"), Dir);
             foreach (string name in new[] { "config.ini", "ultravnc.ini" })   // as shipped, whatever a run in the build folder left
-                File.Copy(Path.Combine(Programs.Root, "002_Demo", name), Path.Combine(Dir, name), true);
+                File.Copy(Path.Combine(Programs.Root, "Demo", name), Path.Combine(Dir, name), true);
             foreach (string name in new[] { "Log", "rdpapp/sessions", "rdpapp/recordings" })
                 if (Directory.Exists(Path.Combine(Dir, name)))
                     Directory.Delete(Path.Combine(Dir, name), true);

@@ -44,7 +44,7 @@ namespace Tests
         {
             Program.APPDIR = folder + "/";
             foreach (string name in new[] { "config.ini", "ultravnc.ini" })
-                File.Copy(Path.Combine(Programs.Root, "002_Demo", name), Path.Combine(folder, name));
+                File.Copy(Path.Combine(Programs.Root, "Demo", name), Path.Combine(folder, name));
             string ini = Path.Combine(folder, "ultravnc.ini"), before = File.ReadAllText(ini);
             var vnc = new UltraVNC(new Config());
 

@@ -16,7 +16,7 @@ namespace Tests
     [Collection("zmq")]
     public class DesktopSwitcherTests : IDisposable
     {
-        readonly string dir = Programs.Bin("003_DesktopSwitcher");
+        readonly string dir = Programs.Bin("DesktopSwitcher");
         readonly string desktopFile = Path.Combine(Programs.NewFolder(), "desktop");
         readonly StringBuilder output = new StringBuilder();
         readonly SubscriberSocket subscriber = new SubscriberSocket();

@@ -12,7 +12,7 @@ namespace Tests
         // Runs ValneBex from its own folder's build, in the test's folder, and returns Updater.log
         string Run(string args, params (string, string)[] env)
         {
-            var process = Programs.Start(Path.Combine(Programs.Bin("001_ValneBex"), "ValneBex"), args, folder, null, env);
+            var process = Programs.Start(Path.Combine(Programs.Bin("ValneBex"), "ValneBex"), args, folder, null, env);
             Assert.True(process.WaitForExit(30000));
             return Programs.Read(Path.Combine(folder, "Updater.log"));
         }

@@ -126,7 +126,7 @@ namespace Tests
         {
             using (var agent = new Agent(Agent.WebRtc()))
             {
-                var running = Programs.Start(Path.Combine(Programs.Bin("003_DesktopSwitcher"), "zmq"), "", Programs.Bin("003_DesktopSwitcher"));
+                var running = Programs.Start(Path.Combine(Programs.Bin("DesktopSwitcher"), "zmq"), "", Programs.Bin("DesktopSwitcher"));
                 agent.Start();
                 Assert.True(running.WaitForExit(15000));
                 Assert.True(Programs.WaitFor(() => Programs.CommandLines("zmq").Any(c => c.StartsWith(Path.Combine(agent.Dir, "zmq", "zmq"))), 10));
