@@ -57,9 +57,9 @@ namespace DesktopSwitcher
 
             logmsg(string.Format("WinLogon Desktop Id : {0}", winLogonDesktop));
 
-            var monitotor = new Thread(() => MonitorDesktopSwitchAndSendMsg());
-            monitotor.IsBackground = true;
-            monitotor.Start();
+            var monitor = new Thread(() => MonitorDesktopSwitchAndSendMsg());
+            monitor.IsBackground = true;
+            monitor.Start();
 
 
 
@@ -221,9 +221,9 @@ namespace DesktopSwitcher
 
             while (true)
             {
-                var localIP = subSocket.ReceiveFrameString();
+                var topic = subSocket.ReceiveFrameString();
                 var Msg = subSocket.ReceiveFrameString();
-                Console.WriteLine("From Publisher: {0} {1}", localIP, Msg);
+                Console.WriteLine("From Publisher: {0} {1}", topic, Msg);
                 Console.WriteLine("Msg : {0}", Msg);
 
                 if (Msg == "which_desktop" || !string.IsNullOrEmpty(Msg))
@@ -255,9 +255,9 @@ namespace DesktopSwitcher
 
             while (true)
             {
-                var localIP = subSocket.ReceiveFrameString();
+                var topic = subSocket.ReceiveFrameString();
                 var Msg = subSocket.ReceiveFrameString();
-                Console.WriteLine("From Publisher 2 : {0} {1}", localIP, Msg);
+                Console.WriteLine("From Publisher 2 : {0} {1}", topic, Msg);
 
                 Console.WriteLine("Msg 2 : {0}", Msg);
 
