@@ -28,7 +28,6 @@ namespace Demo.Remote
         //Decode input response payload
         public bool DecodeResponse(string response)
         {
-            bool value = true;
             bool responseStatus = false;
             try
             {
@@ -55,8 +54,8 @@ namespace Demo.Remote
 
                 bool configupdated = false;
 
-                string str = JsonConvert.SerializeObject(httpResponse.param_value);
-                var _params = JsonConvert.DeserializeObject<vncparams>(str);
+                string paramsJson = JsonConvert.SerializeObject(httpResponse.param_value);
+                var _params = JsonConvert.DeserializeObject<vncparams>(paramsJson);
 
                 //VNC Admin Parameters
                 configupdated |= DecodeSectionParams("admin", _params?.AdminParams, INIOPER.ADD_OR_UPDATE);
@@ -67,11 +66,11 @@ namespace Demo.Remote
                 //VNC common Parameters
                 configupdated |= DecodeSectionParams("common", _params?.CommonParams, INIOPER.ADD_OR_UPDATE);
 
-                string str1 = JsonConvert.SerializeObject(httpResponse.RemoveParams);
-                var _params1 = JsonConvert.DeserializeObject<vncparams>(str1);
-                foreach (string str2 in _params1?.AdminParams ?? new List<string>())
+                string removeParamsJson = JsonConvert.SerializeObject(httpResponse.RemoveParams);
+                var removeParams = JsonConvert.DeserializeObject<vncparams>(removeParamsJson);
+                foreach (string keyValue in removeParams?.AdminParams ?? new List<string>())
                 {
-                    string[] param = str2.Split('=');
+                    string[] param = keyValue.Split('=');
                     try
                     {
 
@@ -82,7 +81,7 @@ namespace Demo.Remote
                                 if (_vncconfig.DeleteKey("admin", param[0]) > 0)
                                 {
                                     Program.applog.Info(" *** Removing configuration section [\"admin\"] key : " + param[0] + " ");
-                                    configupdated |= value;
+                                    configupdated = true;
                                 }
                             }
 
@@ -123,24 +122,24 @@ namespace Demo.Remote
         private bool DecodeSectionParams(string section, List<string> Params, INIOPER operation)
         {
             bool configupdated = false;
-            foreach (string str2 in Params ?? new List<string>())
+            foreach (string keyValue in Params ?? new List<string>())
             {
-                string[] param = str2.Split('=');
+                string[] param = keyValue.Split('=');
                 try
                 {
 
                     //Get section list 
-                    var properties = _vncconfig.GetType().GetProperty(param[0].Trim());
+                    var property = _vncconfig.GetType().GetProperty(param[0].Trim());
 
                     //Section found in ultravnc.ini
-                    if (properties != null)
+                    if (property != null)
                     {
                         //Get value
-                        var value = (properties.GetValue(_vncconfig, null));
+                        var value = property.GetValue(_vncconfig, null);
 
 
                         //Get type of variable
-                        Type t = properties.PropertyType;
+                        Type t = property.PropertyType;
 
 
                         if (t == typeof(int) ||
@@ -153,11 +152,11 @@ namespace Demo.Remote
                         {
                             if (!value.Equals(Convert.ToInt32(param[1])))
                             {
-                                _vncconfig.WritetoINI(section, param[0], (int)operation == (int)INIOPER.ADD_OR_UPDATE ? param[1] : null);
+                                _vncconfig.WritetoINI(section, param[0], operation == INIOPER.ADD_OR_UPDATE ? param[1] : null);
                                 if (!param[0].Contains("passwd"))
                                     Program.applog.Info(String.Format(" *** Updating configuration section [{0}] key : {1} config value {2} response value : {3}", section, param[0], value, param[1]));
                                 else
-                                    Program.applog.Info(" *** Updating configuration section [" + section + "] key : " + param[0] + " config value " + Program.MaskString(Convert.ToString(value), '#') + " response value : " + Program.MaskString(Convert.ToString(param[1]), '#'));
+                                    Program.applog.Info(" *** Updating configuration section [" + section + "] key : " + param[0] + " config value " + Program.MaskString(Convert.ToString(value), '#') + " response value : " + Program.MaskString(param[1], '#'));
                                  configupdated =  true;
                             }
                         }
@@ -167,11 +166,11 @@ namespace Demo.Remote
                             {
                                 if (!value.Equals(param[1].Trim()))
                                 {
-                                    _vncconfig.WritetoINI(section, param[0], (int)operation == (int)INIOPER.ADD_OR_UPDATE ? param[1] : null);
+                                    _vncconfig.WritetoINI(section, param[0], operation == INIOPER.ADD_OR_UPDATE ? param[1] : null);
                                     if (!param[0].Contains("passwd"))
                                         Program.applog.Info(String.Format(" *** Updating configuration section [{0}] key : {1} config value {2} response value : {3}", section, param[0], value, param[1]));
                                     else
-                                        Program.applog.Info(" *** Updating configuration section [" + section + "] key : " + param[0] + " config value " + Program.MaskString(Convert.ToString(value), '#') + " response value : " + Program.MaskString(Convert.ToString(param[1]), '#'));
+                                        Program.applog.Info(" *** Updating configuration section [" + section + "] key : " + param[0] + " config value " + Program.MaskString(Convert.ToString(value), '#') + " response value : " + Program.MaskString(param[1], '#'));
 
                                     configupdated = true;
                                 }
@@ -182,18 +181,18 @@ namespace Demo.Remote
                     //Not found
                     else
                     {
-                        _vncconfig.WritetoINI(section, param[0], (int)operation == (int)INIOPER.ADD_OR_UPDATE ? param[1] : null);
+                        _vncconfig.WritetoINI(section, param[0], operation == INIOPER.ADD_OR_UPDATE ? param[1] : null);
                         if (!param[0].Contains("passwd"))
                             Program.applog.Info(" *** Adding configuration section [" + section + "] key : " + param[0] + " config value [ NULL OR EMPTY ] response value : " + param[1]);
                         else
-                            Program.applog.Info(" *** Adding configuration section [" + section + "] key : " + param[0] + " config value [ NULL OR EMPTY ] response value : " + Program.MaskString(Convert.ToString(param[1]), '#'));
+                            Program.applog.Info(" *** Adding configuration section [" + section + "] key : " + param[0] + " config value [ NULL OR EMPTY ] response value : " + Program.MaskString(param[1], '#'));
 
                         configupdated = true;
                     }
                 }
                 catch (Exception exp)
                 {
-                    Program.applog.Error("Error fetch key : " + param[0] + " value : " + (param[0].Contains("passwd") ? Program.MaskString(Convert.ToString(param[1]), '#') : param[1]) + " Error message : " + exp.Message);
+                    Program.applog.Error("Error fetch key : " + param[0] + " value : " + (param[0].Contains("passwd") ? Program.MaskString(param[1], '#') : param[1]) + " Error message : " + exp.Message);
                 }
             }
 
