@@ -107,17 +107,17 @@ namespace Demo.Remote
 
         public void StartProcess()
         {
-            string rdppargs = GetRDPAppArgs();
+            string rdpAppArgs = GetRDPAppArgs();
             //Start input control process
-            Utility.StartApp(rdpAppName, rdpAppPath, rdppargs + " --input-control");
+            Utility.StartApp(rdpAppName, rdpAppPath, rdpAppArgs + " --input-control");
             Service.Program.applog.Info("Started : " + rdpAppName + ".");
             Thread.Sleep(1000);
             //Start logon desktop process
-            Utility.StartApp(rdpAppName, rdpAppPath, rdppargs, -1, "winlogon");
+            Utility.StartApp(rdpAppName, rdpAppPath, rdpAppArgs, -1, "winlogon");
             Service.Program.applog.Info("Started WinLogon : " + rdpAppName + ".");
             Thread.Sleep(1000);
             //Start default desktop process
-            Service.Program.applog.Info(string.Format("Restarting process as user result : {0}", ProcessExtensions.StartProcessAsCurrentUser(null, "\"" + rdpAppPath + "\" " + rdppargs, 0u, null, false, true)));
+            Service.Program.applog.Info(string.Format("Restarting process as user result : {0}", ProcessExtensions.StartProcessAsCurrentUser(null, "\"" + rdpAppPath + "\" " + rdpAppArgs, 0u, null, false, true)));
         }
 
         public void CheckandStartInputControl(bool killexisting = false)
@@ -286,7 +286,7 @@ namespace Demo.Remote
             return appprocessid;
         }
 
-        private List<string> GetProssArgument(string processName)
+        private List<string> GetProcessArguments(string processName)
         {
             string _return = string.Empty;
             List<string> lstProcess = new List<string>();
@@ -316,7 +316,7 @@ namespace Demo.Remote
             return lstProcess;
         }
 
-        private bool IsProcessRunningWithArg(List<string> lstProcesses, string v)
+        private bool IsProcessRunningWithArg(List<string> lstProcesses, string arg)
         {
             bool _processFound = false;
             try
@@ -325,7 +325,7 @@ namespace Demo.Remote
                 {
                     foreach (string item in lstProcesses)
                     {
-                        int index = item.IndexOf(v, StringComparison.OrdinalIgnoreCase);
+                        int index = item.IndexOf(arg, StringComparison.OrdinalIgnoreCase);
                         if (index == -1)
                             continue;
                         else
@@ -380,7 +380,7 @@ namespace Demo.Remote
                 }
 
                 //Required arg 
-                List<string> processes = GetProssArgument("mssa.exe");
+                List<string> processes = GetProcessArguments("mssa.exe");
                 int numberofprocess = NumberOfProcessRunningWithArgument(processes, "--code=");
 
                 if (numberofprocess < 3 && restarting_desktop_app == false)
@@ -390,7 +390,6 @@ namespace Demo.Remote
                     KillAllExistingProcess();
 
                     Service.Program.applog.Info("process not running starting " + rdpAppName + ".");
-                    string rdppargs = GetRDPAppArgs();
                     StartProcess();
                 }
             }
@@ -429,7 +428,7 @@ namespace Demo.Remote
                 var updated2server = false;
                 foreach (string f in Directory.GetFiles(sessionDir))
                 {
-                    bool errorflag = false, updatecall = false;
+                    bool sent = false, updatecall = false;
                     try
                     {
                         using (StreamReader sr = new StreamReader(f))
@@ -475,8 +474,8 @@ namespace Demo.Remote
                                 sessionDetail sessiondetail = JsonConvert.DeserializeObject<sessionDetail>(strdata);
                                 RestService rs = new RestService();
                                 if (rs.SendSessionDetails(sessiondetail) > 0)
-                                    errorflag = true;
-                                if (errorflag && sessiondetail.endTime > 0)
+                                    sent = true;
+                                if (sent && sessiondetail.endTime > 0)
                                 {
                                     try
                                     {
@@ -519,7 +518,7 @@ namespace Demo.Remote
                         bool success = false;
                         RestService rs = new RestService();
                         var sessionid = Path.GetFileNameWithoutExtension(f);
-                        success = Convert.ToBoolean(rs.SendRecordedSession(sessionid, Program.oServiceMain.oAgent.AgentID, f));
+                        success = rs.SendRecordedSession(sessionid, Program.oServiceMain.oAgent.AgentID, f);
                         if (success)
                         {
                             try
@@ -535,9 +534,8 @@ namespace Demo.Remote
                     }
                 }
             }
-            catch (Exception c)
+            catch
             {
-                var error_ = c.Message;
             }
         }
 
@@ -822,7 +820,7 @@ namespace Demo.Remote
                 var IV = Encoding.ASCII.GetBytes("<IV_PLACEHOLDER>");
 
                 Service.Program.applog.Info("saving stun server data : " + StunConfigfilepath);
-                var encrypted = Convert.ToBase64String(Enctrypt(stundata, key, IV));
+                var encrypted = Convert.ToBase64String(Encrypt(stundata, key, IV));
                 using (StreamWriter fw = new StreamWriter(StunConfigfilepath))
                 {
                     fw.Write(encrypted);
@@ -836,12 +834,9 @@ namespace Demo.Remote
             }
         }
 
-        static byte[] Enctrypt(string input, byte[] key, byte[] IV)
+        static byte[] Encrypt(string input, byte[] key, byte[] IV)
         {
-            using (var aes = new AesManaged())
-            {
-                return Crypto.Encrypt(input, key, IV);
-            }
+            return Crypto.Encrypt(input, key, IV);
         }
 
         static string DecryptFromFile(string filename, byte[] key, byte[] IV)
