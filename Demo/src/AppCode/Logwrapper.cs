@@ -28,12 +28,12 @@ namespace Demo.AppCode
             memory.ActivateOptions();
 
             ILog log = LogManager.GetLogger(logName);
-            Logger loggerLogger = (Logger)((log4net.Core.ILoggerWrapper)log).Logger;
-            loggerLogger.AddAppender(roller);
-            loggerLogger.AddAppender(memory);
+            Logger logger = (Logger)log.Logger;
+            logger.AddAppender(roller);
+            logger.AddAppender(memory);
 
-            loggerLogger.Level = loggerLogger.Hierarchy.LevelMap["Debug"];
-            loggerLogger.Repository.Configured = true;
+            logger.Level = logger.Hierarchy.LevelMap["Debug"];
+            logger.Repository.Configured = true;
 
             return log;
         }
