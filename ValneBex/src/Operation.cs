@@ -195,7 +195,7 @@ namespace ValneBex
         {
             Log.Write("{0} {1}", "Updater.log", exename, argument);
 
-            int success = -1;
+            int exitCode = -1;
 
             Process proc = new Process();
             proc.StartInfo.Verb = "runas";
@@ -230,7 +230,7 @@ namespace ValneBex
             proc.BeginErrorReadLine();
 
             proc.WaitForExit();
-            success = proc.ExitCode;
+            exitCode = proc.ExitCode;
 
             try
             {
@@ -240,14 +240,14 @@ namespace ValneBex
                     sr.Close();
                 }
 
-                Log.Write("Exitcode : {0} Output : {1}", "Updater.log", success, output);
+                Log.Write("Exitcode : {0} Output : {1}", "Updater.log", exitCode, output);
             }
             catch (Exception ex)
             {
                 Log.Write("Error {0} while executing {1}{2}", "Updater.log", ex.Message, exename, argument);
             }
 
-            return success;
+            return exitCode;
         }
 
         private static void Proc_OutputDataReceived(object sender, DataReceivedEventArgs e)
