@@ -588,7 +588,7 @@ namespace Demo.Remote
             if (_config.repeaterid != _rdpresponse.RDPParameters.repeaterId)
             {
                 Service.Program.applog.Info("updating Repeater ID current value " + _config.repeaterid + " set value : " + _rdpresponse.RDPParameters.repeaterId);
-                _config.WritetoINI("General", "repeaterid", Convert.ToString(_rdpresponse.RDPParameters.repeaterId));
+                _config.WritetoINI("General", "repeaterid", _rdpresponse.RDPParameters.repeaterId);
                 _config.Refresh();
                 iseffected = true;
             }
