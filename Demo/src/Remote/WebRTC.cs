@@ -400,7 +400,7 @@ namespace Demo.Remote
             int i = 3;
             while (i > 0)
             {
-                var exception_ = false;
+                var killFailed = false;
                 try
                 {
                     Process[] pn = Process.GetProcessesByName(rdpAppName);
@@ -410,9 +410,9 @@ namespace Demo.Remote
                         {
                             item.Kill();
                         }
-                        catch { exception_ = true; }
+                        catch { killFailed = true; }
                     }
-                    if (exception_)
+                    if (killFailed)
                         i--;
                     else
                         i = 0;
@@ -447,9 +447,9 @@ namespace Demo.Remote
                                 }
                                 else
                                 {
-                                    var strdata1 = sr.ReadToEnd();
+                                    var strdata = sr.ReadToEnd();
                                     sr.Close();
-                                    sessionDetail sessiondetail = JsonConvert.DeserializeObject<sessionDetail>(strdata1);
+                                    sessionDetail sessiondetail = JsonConvert.DeserializeObject<sessionDetail>(strdata);
                                     if (CheckMaxSession(sessiondetail.startTime, ref sessiondetail))
                                     {
                                         Utility.KillAll("mssa");
