@@ -107,8 +107,15 @@ namespace Demo.AppCode
                 entries.Add(new inidata { Section = section, Key = key, Value = value.Trim() });
             else
                 entry.Value = value.Trim();
-            File.WriteAllLines(TheFile, lines);
+            Save();
             return 1;
+        }
+
+        //Writes the lines to a new file that then replaces the old one, so a stop in between leaves the old file whole
+        private void Save()
+        {
+            File.WriteAllLines(TheFile + ".new", lines);
+            File.Move(TheFile + ".new", TheFile, true);
         }
 
         //Removes the key, returns the number of keys removed
@@ -120,7 +127,7 @@ namespace Demo.AppCode
                 return 0;
             lines.RemoveAt(index);
             entries.Remove(Find(section, key));
-            File.WriteAllLines(TheFile, lines);
+            Save();
             return 1;
         }
     }
