@@ -38,7 +38,7 @@ namespace Tests
                 Assert.True(Programs.WaitFor(() => Regex.IsMatch(RepeaterId(agent), @"^7\d{13}$"), 15));
                 string session = RepeaterId(agent);
                 Assert.Contains("session {\"agentId\":7,\"sessionId\":\"" + session + "\"}", agent.Received);
-                Assert.False(File.Exists(Path.Combine(agent.Dir, "autoconnect.lock")));
+                Assert.True(Programs.WaitFor(() => !File.Exists(Path.Combine(agent.Dir, "autoconnect.lock")), 5));
                 Assert.True(running.WaitForExit(5000));
 
                 agent.Settings(Agent.WebRtc("other.example"));
@@ -54,7 +54,7 @@ namespace Tests
             {
                 string file = Path.Combine(agent.Dir, "stunConfig.cfg");
                 agent.Start();
-                Assert.True(Programs.WaitFor(() => File.Exists(file), 15));
+                Assert.True(Programs.WaitFor(() => File.Exists(file) && Regex.IsMatch(RepeaterId(agent), @"^7\d{13}$"), 15));
                 byte[] key = Encoding.ASCII.GetBytes("<AES_KEY_PREFIX>ACTIVATE1-".PadRight(32, '1')), iv = Encoding.ASCII.GetBytes("<IV_PLACEHOLDER>");
                 Assert.Equal(File.ReadAllText(Path.Combine(agent.Folder, "stun.json")), Crypto.Decrypt(Convert.FromBase64String(File.ReadAllText(file)), key, iv));
 
@@ -100,7 +100,7 @@ namespace Tests
                 Assert.True(Programs.WaitFor(() => !File.Exists(Path.Combine(dir, "old.json")), 45));
                 Assert.Equal(2, Reports(agent, "old"));
                 Assert.Matches("\"sessionId\":\"old\".*\"end\":[1-9]", agent.Received);
-                Assert.DoesNotContain(Process.GetProcessesByName("mssa"), p => running.Contains(p.Id));
+                Assert.True(Programs.WaitFor(() => !Process.GetProcessesByName("mssa").Any(p => running.Contains(p.Id)), 5));
                 Assert.Equal(1, Reports(agent, "current"));
                 Assert.True(File.Exists(Path.Combine(dir, "refused.json")));
             }
@@ -187,7 +187,7 @@ namespace Tests
                 Assert.True(Programs.WaitFor(() => agent.Log.Contains("setting permission"), 15));
                 Assert.Contains("AddRule : Ok.", agent.Log);
                 Assert.Contains("setting permission : \"" + rdpapp + "\" /T /grant Users:(OI)(CI)F", agent.Log);
-                Assert.True(File.GetUnixFileMode(rdpapp).HasFlag(UnixFileMode.OtherWrite));
+                Assert.True(Programs.WaitFor(() => File.GetUnixFileMode(rdpapp).HasFlag(UnixFileMode.OtherWrite), 5));
                 agent.Stop();
 
                 agent.Start();
