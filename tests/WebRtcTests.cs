@@ -19,6 +19,9 @@ namespace Tests
 
         static string RepeaterId(Agent agent) => Regex.Match(agent.Config, "repeaterid=(.*)").Groups[1].Value;
 
+        // The repeater id is a session id the agent made: its agent id 7 and a time in ms
+        static bool HasNewSession(Agent agent) => Regex.IsMatch(RepeaterId(agent), @"^7\d{13}$");
+
         static string[] Mssa(Agent agent) => Programs.CommandLines("mssa").Where(c => c.Contains(agent.Dir)).ToArray();
 
         static string Session(string id, long start, long end) =>
@@ -35,7 +38,7 @@ namespace Tests
                 File.WriteAllText(Path.Combine(agent.Dir, "autoconnect.lock"), "autoconnect");
                 var running = Programs.Start(Path.Combine(agent.Dir, "rdpapp", "mssa"), "-- --code=old", agent.Dir);
                 agent.Start();
-                Assert.True(Programs.WaitFor(() => Regex.IsMatch(RepeaterId(agent), @"^7\d{13}$"), 15));
+                Assert.True(Programs.WaitFor(() => HasNewSession(agent), 15));
                 string session = RepeaterId(agent);
                 Assert.Contains("session {\"agentId\":7,\"sessionId\":\"" + session + "\"}", agent.Received);
                 Assert.True(Programs.WaitFor(() => !File.Exists(Path.Combine(agent.Dir, "autoconnect.lock")), 5));
@@ -54,7 +57,7 @@ namespace Tests
             {
                 string file = Path.Combine(agent.Dir, "stunConfig.cfg");
                 agent.Start();
-                Assert.True(Programs.WaitFor(() => File.Exists(file) && Regex.IsMatch(RepeaterId(agent), @"^7\d{13}$"), 15));
+                Assert.True(Programs.WaitFor(() => File.Exists(file) && HasNewSession(agent), 15));
                 byte[] key = Encoding.ASCII.GetBytes("<AES_KEY_PREFIX>ACTIVATE1-".PadRight(32, '1')), iv = Encoding.ASCII.GetBytes("<IV_PLACEHOLDER>");
                 Assert.Equal(File.ReadAllText(Path.Combine(agent.Folder, "stun.json")), Crypto.Decrypt(Convert.FromBase64String(File.ReadAllText(file)), key, iv));
 
