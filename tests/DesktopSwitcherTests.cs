@@ -11,7 +11,21 @@ namespace Tests
 {
     // The NetMQ ports are fixed: these tests and the agent's WebRTC tests take turns
     [CollectionDefinition("zmq", DisableParallelization = true)]
-    public class ZmqCollection { }
+    public class ZmqCollection : ICollectionFixture<WebRtcAppPublishers> { }
+
+    // The WebRTC app's two publishers, bound for the whole collection as the app holds them: a zmq that reconnects
+    // to a port nobody listens on can connect to itself and leave that port in TIME_WAIT, unbindable for a minute
+    public class WebRtcAppPublishers : IDisposable
+    {
+        public readonly PublisherSocket First = new PublisherSocket("@tcp://127.0.0.1:54321");
+        public readonly PublisherSocket Second = new PublisherSocket("@tcp://127.0.0.1:54322");
+
+        public void Dispose()
+        {
+            First.Dispose();
+            Second.Dispose();
+        }
+    }
 
     [Collection("zmq")]
     public class DesktopSwitcherTests : IDisposable
@@ -21,13 +35,16 @@ namespace Tests
         readonly StringBuilder output = new StringBuilder();
         readonly SubscriberSocket subscriber = new SubscriberSocket();
         readonly Process zmq;
+        readonly PublisherSocket first, second;
 
-        public DesktopSwitcherTests()
+        public DesktopSwitcherTests(WebRtcAppPublishers publishers)
         {
+            (first, second) = (publishers.First, publishers.Second);
             foreach (string file in new[] { "WinLogonInfo.txt", "messages.txt", "rdp.txt" })
                 File.Delete(Path.Combine(dir, file));
             File.WriteAllText(desktopFile, "Default");
             zmq = Programs.Start(Path.Combine(dir, "zmq"), "", dir, output, ("INPUT_DESKTOP_FILE", desktopFile));
+            Programs.WaitFor(() => Programs.Text(output).Contains("started publisher"), 10);   // connect once zmq listens, for the same reason
             subscriber.Connect("tcp://127.0.0.1:54320");
         }
 
@@ -70,21 +87,17 @@ namespace Tests
         public void AnswersWhichDesktopFromEitherPublisher()
         {
             subscriber.Subscribe("win-desktop");
-            using (var first = new PublisherSocket("@tcp://127.0.0.1:54321"))
-            using (var second = new PublisherSocket("@tcp://127.0.0.1:54322"))
+            Assert.True(Programs.WaitFor(() =>
             {
-                Assert.True(Programs.WaitFor(() =>
-                {
-                    first.SendMoreFrame("win-desktop").SendFrame("which_desktop");
-                    return Programs.Text(output).Contains("Sending msg : Desktopn -> Default");
-                }, 10));
-                File.WriteAllText(desktopFile, "");
-                Assert.True(Programs.WaitFor(() =>
-                {
-                    second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
-                    return Programs.Text(output).Contains("Sending msg 2 : Desktopn -> WinLogon");
-                }, 10));
-            }
+                first.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                return Programs.Text(output).Contains("Sending msg : Desktopn -> Default");
+            }, 10));
+            File.WriteAllText(desktopFile, "");
+            Assert.True(Programs.WaitFor(() =>
+            {
+                second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                return Programs.Text(output).Contains("Sending msg 2 : Desktopn -> WinLogon");
+            }, 10));
             Assert.True(Receive("win-desktop", "\"desktop\": \"winlogon\""));
         }
 
@@ -95,17 +108,15 @@ namespace Tests
             subscriber.Subscribe("win-desktop");
             Programs.WaitFor(() => File.Exists(Path.Combine(dir, "WinLogonInfo.txt")), 5);
             int before = OpenDesktops();
-            using (var first = new PublisherSocket("@tcp://127.0.0.1:54321"))
-            using (var second = new PublisherSocket("@tcp://127.0.0.1:54322"))
-                Programs.WaitFor(() =>
+            Programs.WaitFor(() =>
+            {
+                for (int i = 0; i < 1000; i++)
                 {
-                    for (int i = 0; i < 1000; i++)
-                    {
-                        first.SendMoreFrame("win-desktop").SendFrame("which_desktop");
-                        second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
-                    }
-                    return zmq.HasExited;
-                }, 4);
+                    first.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                    second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                }
+                return zmq.HasExited;
+            }, 4);
             Assert.False(zmq.HasExited);
             Assert.Contains("Sending msg 2 : Desktopn -> Default", Programs.Text(output));
             Assert.InRange(OpenDesktops(), 0, before + 1);
