@@ -35,11 +35,11 @@ namespace Tests
         readonly StringBuilder output = new StringBuilder();
         readonly SubscriberSocket subscriber = new SubscriberSocket();
         readonly Process zmq;
-        readonly PublisherSocket first, second;
+        readonly WebRtcAppPublishers app;
 
-        public DesktopSwitcherTests(WebRtcAppPublishers publishers)
+        public DesktopSwitcherTests(WebRtcAppPublishers app)
         {
-            (first, second) = (publishers.First, publishers.Second);
+            this.app = app;
             foreach (string file in new[] { "WinLogonInfo.txt", "messages.txt", "rdp.txt" })
                 File.Delete(Path.Combine(dir, file));
             File.WriteAllText(desktopFile, "Default");
@@ -89,13 +89,13 @@ namespace Tests
             subscriber.Subscribe("win-desktop");
             Assert.True(Programs.WaitFor(() =>
             {
-                first.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                app.First.SendMoreFrame("win-desktop").SendFrame("which_desktop");
                 return Programs.Text(output).Contains("Sending msg : Desktopn -> Default");
             }, 10));
             File.WriteAllText(desktopFile, "");
             Assert.True(Programs.WaitFor(() =>
             {
-                second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                app.Second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
                 return Programs.Text(output).Contains("Sending msg 2 : Desktopn -> WinLogon");
             }, 10));
             Assert.True(Receive("win-desktop", "\"desktop\": \"winlogon\""));
@@ -112,8 +112,8 @@ namespace Tests
             {
                 for (int i = 0; i < 1000; i++)
                 {
-                    first.SendMoreFrame("win-desktop").SendFrame("which_desktop");
-                    second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                    app.First.SendMoreFrame("win-desktop").SendFrame("which_desktop");
+                    app.Second.SendMoreFrame("win-desktop").SendFrame("which_desktop");
                 }
                 return zmq.HasExited;
             }, 4);
