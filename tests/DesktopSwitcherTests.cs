@@ -119,7 +119,8 @@ namespace Tests
             }, 4);
             Assert.False(zmq.HasExited);
             Assert.Contains("Sending msg 2 : Desktopn -> Default", Programs.Text(output));
-            Assert.InRange(OpenDesktops(), 0, before + 1);
+            // the subscribers may still answer their backlog and the monitor make its check, each with a desktop open
+            Assert.True(Programs.WaitFor(() => OpenDesktops() <= before + 1, 10));
         }
 
         [Fact]
